@@ -40,10 +40,12 @@ namespace BepInEx.Configuration
     /// <summary>Reads `Key = value` lines under `[Section]` headers; a setting that is not in the file keeps its default.</summary>
     public class ConfigFile(string path)
     {
+        private readonly string[] _lines = File.Exists(path) ? File.ReadAllLines(path) : [];
+
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
         {
             string current = null;
-            foreach (var line in File.Exists(path) ? File.ReadAllLines(path) : [])
+            foreach (var line in _lines)
             {
                 var text = line.Trim();
                 if (text.StartsWith('[')) current = text.Trim('[', ']');

@@ -51,8 +51,9 @@ void Load(WorldFile file)
         var buffs = em.AddBuffer<BuffBuffer>(character);
         Entity Buff(string name)
         {
-            buffs.Add(new() { PrefabGuid = Guid(name), Entity = em.Instantiate(prefabs._PrefabGuidToEntityMap[Guid(name)]) });
-            return buffs[^1].Entity;
+            var buff = em.Instantiate(prefabs._PrefabGuidToEntityMap[Guid(name)]);
+            buffs.Add(new() { PrefabGuid = Guid(name), Entity = buff });
+            return buff;
         }
         foreach (var name in player.Buffs) Buff(name);
         if (player.CurseStacks > 0)
