@@ -134,8 +134,7 @@ internal static class Discovery
                     if (!_last.ContainsKey(user.PlatformId))
                     {
                         _last[user.PlatformId] = "";
-                        // k is the local function declared at the end of Scan.
-                        Plugin.Logger.LogInfo($"Dump: {who} unlocked V Bloods: {UnlockedVBloods(em, ue, ce, k)}");
+                        Plugin.Logger.LogInfo($"Dump: {who} unlocked V Bloods: {UnlockedVBloods(em, ue, ce, PrefabName)}");
                     }
 
                     string region = "?";
@@ -146,7 +145,7 @@ internal static class Discovery
                     if (em.HasComponent<Equipment>(ce))
                     {
                         var eq = em.GetComponentData<Equipment>(ce);
-                        cloak = $"{k(eq.CloakSlot.SlotId)} / cosmetic {k(eq.CloakCosmeticSlot.SlotId)}";
+                        cloak = $"{PrefabName(eq.CloakSlot.SlotId)} / cosmetic {PrefabName(eq.CloakCosmeticSlot.SlotId)}";
                     }
 
                     var buffs = new List<string>();
@@ -156,13 +155,13 @@ internal static class Discovery
                         var bb = em.GetBuffer<BuffBuffer>(ce);
                         for (int j = 0; j < bb.Length; j++)
                         {
-                            buffs.Add(k(bb[j].PrefabGuid));
+                            buffs.Add(PrefabName(bb[j].PrefabGuid));
                             Entity buff = bb[j].Entity;
                             // Buff entries may refer to entities that no longer exist. If several
                             // buffs carry curse data, the last one in the buffer is reported.
                             if (em.Exists(buff) && em.HasComponent<Script_CurseAreaDebuff_DataShared>(buff))
                             {
-                                curseState = $"{k(bb[j].PrefabGuid)} inArea={em.GetComponentData<Script_CurseAreaDebuff_DataShared>(buff).IsInArea} " +
+                                curseState = $"{PrefabName(bb[j].PrefabGuid)} inArea={em.GetComponentData<Script_CurseAreaDebuff_DataShared>(buff).IsInArea} " +
                                     $"stacks={em.GetComponentData<Script_CurseAreaDebuff_DataShared>(buff).StackSize}";
                             }
                         }
@@ -181,7 +180,7 @@ internal static class Discovery
             }
             finally { ents.Dispose(); users.Dispose(); }
             // Empty GUIDs show as "-". GUIDs missing from the lookup show their numeric hash.
-            string k(PrefabGUID g) => g.IsEmpty() ? "-" : lookup.GetName(g) ?? g.GuidHash.ToString();
+            string PrefabName(PrefabGUID g) => g.IsEmpty() ? "-" : lookup.GetName(g) ?? g.GuidHash.ToString();
         }
 
         /// <summary>
