@@ -40,13 +40,13 @@ public class Plugin : BasePlugin
         // On a client, config is still bound, but no patch is applied and nothing else runs.
         if (!Paths.ProcessName.Equals("VRisingServer", System.StringComparison.OrdinalIgnoreCase))
         {
-            Log.LogInfo($"{"NoCloakShroudBuff"} {"1.0.1"} is a server mod; nothing to do on the client.");
+            Log.LogInfo("NoCloakShroudBuff 1.0.1 is a server mod; nothing to do on the client.");
             return;
         }
 
         // Only the server-ready hook is patched; everything else starts from OnServerReady.
         _harmony = Harmony.CreateAndPatchAll(typeof(ServerReadyPatch), "NoCloakShroudBuff");
-        Log.LogInfo($"{"NoCloakShroudBuff"} {"1.0.1"} loaded on server (Enabled={Enabled.Value}, Dump={Dump.Value})");
+        Log.LogInfo($"NoCloakShroudBuff 1.0.1 loaded on server (Enabled={Enabled.Value}, Dump={Dump.Value})");
     }
 
     public override bool Unload()
@@ -78,7 +78,7 @@ public class Plugin : BasePlugin
     }
 }
 
-[HarmonyLib.HarmonyPatch(typeof(SpawnTeamSystem_OnPersistenceLoad), nameof(SpawnTeamSystem_OnPersistenceLoad.OnUpdate))]
+[HarmonyPatch(typeof(SpawnTeamSystem_OnPersistenceLoad), nameof(SpawnTeamSystem_OnPersistenceLoad.OnUpdate))]
 internal static class ServerReadyPatch
 {
     /// <summary>
